@@ -240,7 +240,7 @@ internal class Launcher {
     // take up to 700 ms, so the real wait can exceed timeoutMs.
     for(int t=0;t<timeoutMs;t+=250){
       // Only a 200 counts. Redirects are not followed, and error statuses throw and are retried.
-      try{HttpWebRequest r=(HttpWebRequest)WebRequest.Create(url.TrimEnd('/')+"/api/health");r.Timeout=700;r.ReadWriteTimeout=700;r.AllowAutoRedirect=false;using(WebResponse resp=r.GetResponse()){if(((HttpWebResponse)resp).StatusCode==HttpStatusCode.OK)return true;}}catch(Exception){}
+      try{HttpWebRequest r=(HttpWebRequest)WebRequest.Create(url.Split('?')[0].TrimEnd('/')+"/api/health");r.Timeout=700;r.ReadWriteTimeout=700;r.AllowAutoRedirect=false;using(WebResponse resp=r.GetResponse()){if(((HttpWebResponse)resp).StatusCode==HttpStatusCode.OK)return true;}}catch(Exception){}
       Thread.Sleep(250);
     }
     return false;

@@ -185,6 +185,28 @@ public class RuleTests {
   }
 
   [Fact]
+  public void HealthCheckAsksApiHealthOnTheAddressBase() {
+    foreach (bool answers in new[] { true, false }) {
+      int port = FreePort();
+      var server = new HttpListener();
+      server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+      server.Start();
+      ThreadPool.QueueUserWorkItem(delegate {
+        try {
+          while (true) {
+            HttpListenerContext c = server.GetContext();
+            c.Response.StatusCode = answers && c.Request.Url.AbsolutePath == "/api/health" ? 200 : 404;
+            c.Response.Close();
+          }
+        } catch (Exception) { }
+      });
+      try {
+        Assert.Equal(answers, Call("WaitHealthy", "http://127.0.0.1:" + port + "/?desktop=1", 1500));
+      } finally { server.Close(); }
+    }
+  }
+
+  [Fact]
   public void StickyPortReusesTheLastPortWhileItIsFree() {
     string config = TempDir();
     Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
