@@ -172,7 +172,7 @@ internal class Launcher {
   /// Any https address passes; plain http passes only with a loopback host. Relative or unparseable
   /// input throws inside Uri and returns false.
   /// </summary>
-  static bool ValidRemote(string u){try{Uri x=new Uri(u);if(x.Scheme==Uri.UriSchemeHttps)return true;bool lb=x.Host=="127.0.0.1"||x.Host=="localhost"||x.Host=="::1";return(x.Scheme==Uri.UriSchemeHttp&&lb);}catch(Exception){return false;}}
+  static bool ValidRemote(string u){try{Uri x=new Uri(u);if(x.Scheme==Uri.UriSchemeHttps)return true;bool lb=x.Host=="127.0.0.1"||x.Host=="localhost"||x.Host=="[::1]";return(x.Scheme==Uri.UriSchemeHttp&&lb);}catch(Exception){return false;}}
   /// <summary>
   /// Example: an address ending in /app becomes /app?desktop=1, while one with ?lang=en becomes
   /// ?lang=en&amp;desktop=1.

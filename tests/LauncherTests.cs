@@ -156,6 +156,7 @@ public class RuleTests {
     Assert.True((bool)Call("ValidRemote", "https://core.example/app"));
     Assert.True((bool)Call("ValidRemote", "http://127.0.0.1:8080"));
     Assert.True((bool)Call("ValidRemote", "http://localhost:8080"));
+    Assert.True((bool)Call("ValidRemote", "http://[::1]:8080"));
     Assert.False((bool)Call("ValidRemote", "http://core.example"));
     Assert.False((bool)Call("ValidRemote", "core.example"));
     Assert.Equal("https://h/app?desktop=1", Call("WithDesktop", "https://h/app"));
