@@ -138,11 +138,6 @@ public class RuleTests {
     return d;
   }
 
-  static int FreePort() {
-    var l = new TcpListener(IPAddress.Loopback, 0);
-    l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p;
-  }
-
   [Fact]
   public void VersionsCompareByNumericParts() {
     Assert.Equal(-1, Call("CmpVersion", "2.3", "2.3.1"));
@@ -188,7 +183,7 @@ public class RuleTests {
   [Fact]
   public void HealthCheckAsksApiHealthOnTheAddressBase() {
     foreach (bool answers in new[] { true, false }) {
-      int port = FreePort();
+      int port = (int)Call("FreePort");
       var server = new HttpListener();
       server.Prefixes.Add("http://127.0.0.1:" + port + "/");
       server.Start();
@@ -215,7 +210,7 @@ public class RuleTests {
       string dataDir = (string)Call("AppDataDir");
       Directory.CreateDirectory(dataDir);
       string last = Path.Combine(dataDir, "last-port.txt");
-      int port = FreePort();
+      int port = (int)Call("FreePort");
       File.WriteAllText(last, port.ToString());
       Assert.Equal(port, Call("StickyPort"));
 
