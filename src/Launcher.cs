@@ -130,7 +130,7 @@ internal class Launcher {
     KillChild();
     // A new port is chosen because the killed child may still hold the old one.
     int port=StickyPort();appUrl="http://127.0.0.1:"+port+"/?desktop=1";WriteRuntime(port);
-    if(StartServer(port)){if(form!=null)form.NavigateAfterBoot(appUrl);ShowWindow();WaitForServer(form);}
+    if(StartServer(port)){ShowWindow();WaitForServer(form);}
   }
   static void KillChild(){try{if(child!=null&&!child.HasExited)child.Kill();}catch(Exception){}child=null;}
   static void OnChildExited(){exiting=true;CleanExit();Application.Exit();}
@@ -498,8 +498,7 @@ internal class Launcher {
       if(WebViewRuntimeAvailable()){
         try{InitWebView();return;}catch(Exception){webOk=false;}
       }
-      splash.Text="当前系统未安装 WebView2 运行时，已使用浏览器窗口打开。";
-      Launcher.OpenUi();
+      splash.Text="当前系统未安装 WebView2 运行时，将使用浏览器窗口打开。";
       HideToTraySoon();
     }
     void HideToTraySoon(){

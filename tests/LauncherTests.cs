@@ -49,6 +49,7 @@ public class JobTests : IDisposable {
     psi.EnvironmentVariables["HOME"] = home;
     psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
     psi.EnvironmentVariables.Remove("HEXAGON_REMOTE_URL");
+    psi.EnvironmentVariables["ProgramFiles"] = Path.Combine(root, "pf");
     if (remote != null) psi.EnvironmentVariables["HEXAGON_REMOTE_URL"] = remote;
     Process p = Process.Start(psi);
     started.Add(p);
@@ -93,6 +94,12 @@ public class JobTests : IDisposable {
   [Fact]
   public void LocalStartRunsTheCoreAndExitsWithIt() {
     LayStubs();
+    // With no WebView2 runtime the UI opens in a Chrome app window; this one logs its arguments.
+    string chrome = Path.Combine(root, "pf", "Google", "Chrome", "Application", "chrome.exe");
+    string opens = Path.Combine(root, "opens.log");
+    Directory.CreateDirectory(Path.GetDirectoryName(chrome));
+    File.WriteAllText(chrome, "#!/bin/sh\necho \"$1\" >> '" + opens + "'\n");
+    Process.Start("chmod", "+x \"" + chrome + "\"").WaitForExit();
     Process p = Start("");
     string file = WaitForRuntimeJson();
     string json = File.ReadAllText(file);
@@ -106,6 +113,9 @@ public class JobTests : IDisposable {
     }
     Assert.True(healthy);
     Assert.True(Directory.Exists(Path.Combine(Path.GetDirectoryName(file), "data")));
+    for (int i = 0; i < 80 && !File.Exists(opens); i++) Thread.Sleep(250);
+    Thread.Sleep(4000);
+    Assert.Equal(new[] { "--app=http://127.0.0.1:" + port + "/?desktop=1" }, File.ReadAllLines(opens));
     foreach (int pid in CorePids()) Process.GetProcessById(pid).Kill();
     Assert.True(p.WaitForExit(20000));
     Assert.False(File.Exists(file));
