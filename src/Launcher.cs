@@ -494,8 +494,8 @@ internal class Launcher {
         if(e.CloseReason==CloseReason.UserClosing && !exiting){e.Cancel=true;Hide();if(tray!=null)tray.ShowBalloonTip(2500,APP_TITLE,"程序仍在托盘运行，双击图标可再次打开。",ToolTipIcon.Info);}
       };
     }
-    void Boot(){
-      if(WebViewRuntimeAvailable()){
+    void Boot(bool web=true){
+      if(web&&WebViewRuntimeAvailable()){
         try{InitWebView();return;}catch(Exception){webOk=false;}
       }
       splash.Text="当前系统未安装 WebView2 运行时，将使用浏览器窗口打开。";
@@ -537,8 +537,12 @@ internal class Launcher {
         envOpts=new Microsoft.Web.WebView2.Core.CoreWebView2EnvironmentOptions("--remote-debugging-port="+cdpPort);
       // Both awaits resume on the UI thread, so the settings and handlers below are attached
       // there.
-      var environment=await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null,userData,envOpts);
-      await view.EnsureCoreWebView2Async(environment);
+      // Boot's catch cannot see exceptions from this async void method, so a failed environment or
+      // core falls back to the browser window here.
+      try{
+        var environment=await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null,userData,envOpts);
+        await view.EnsureCoreWebView2Async(environment);
+      }catch(Exception){Boot(false);return;}
       webOk=true;
       var core=view.CoreWebView2;
       core.Settings.AreDevToolsEnabled=Environment.GetEnvironmentVariable("HEX_DEVTOOLS")=="1";
