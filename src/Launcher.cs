@@ -132,7 +132,7 @@ internal class Launcher {
     int port=StickyPort();appUrl="http://127.0.0.1:"+port+"/?desktop=1";WriteRuntime(port);
     if(StartServer(port)){ShowWindow();WaitForServer(form);}
   }
-  static void KillChild(){try{if(child!=null&&!child.HasExited)child.Kill();}catch(Exception){}child=null;}
+  static void KillChild(){Process c=child;child=null;try{if(c!=null&&!c.HasExited)c.Kill();}catch(Exception){}}
   static void OnChildExited(){exiting=true;CleanExit();Application.Exit();}
   /// <summary>
   /// Each step is guarded so CleanExit can run from several exit paths; tray is nulled so a repeat
