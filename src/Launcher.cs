@@ -120,7 +120,7 @@ internal class Launcher {
     child.BeginOutputReadLine();child.BeginErrorReadLine();
     // Exited from a process that KillChild already cleared or replaced is ignored; only an exit of
     // the live child closes the whole app.
-    child.EnableRaisingEvents=true;child.Exited+=(s,e)=>{if(s==(object)child)OnChildExited();};
+    child.EnableRaisingEvents=true;child.Exited+=(s,e)=>{if(s==child)OnChildExited();};
     return true;
   }
   static void RestartServer(){
@@ -419,7 +419,7 @@ internal class Launcher {
     var manifestUrl=UpdateManifestUrl();
     if(manifestUrl.Length==0){if(interactive)MessageBox.Show("当前版本 "+CurrentVersion()+"。\n未配置更新源（update-url.txt 或 HEX_UPDATE_URL）。",APP_TITLE,MessageBoxButtons.OK,MessageBoxIcon.Information);return;}
     string json=null;
-    try{ System.Net.WebClient wc=new System.Net.WebClient();wc.Headers["User-Agent"]="HexagonAI-Updater/"+CurrentVersion();json=wc.DownloadString(manifestUrl); }
+    try{ WebClient wc=new WebClient();wc.Headers["User-Agent"]="HexagonAI-Updater/"+CurrentVersion();json=wc.DownloadString(manifestUrl); }
     catch(Exception ex){if(interactive)MessageBox.Show("检查更新失败："+ex.Message,APP_TITLE,MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
     // Only the first version and url string fields are used; both must be present and non-empty.
     Match mv=Regex.Match(json??"","\"version\"\\s*:\\s*\"([^\"]+)\"");
