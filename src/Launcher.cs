@@ -369,17 +369,17 @@ internal class Launcher {
   }
   static void ToggleAutoStart(){
     // The new state inverts what the registry says now, not the menu check mark.
-    bool b=!AutoStartEnabled();
+    bool enable=!AutoStartEnabled();
     try{
       using(RegistryKey k=Registry.CurrentUser.CreateSubKey(RUN_KEY)){
         if(k==null)throw new IOException("注册表不可写");
         // The path is quoted in case it contains spaces. DeleteValue with false does not throw
         // when the value is already missing.
-        if(b)k.SetValue(RUN_NAME,"\""+Application.ExecutablePath+"\"");
+        if(enable)k.SetValue(RUN_NAME,"\""+Application.ExecutablePath+"\"");
         else k.DeleteValue(RUN_NAME,false);
       }
       // The check mark changes only after a successful registry write.
-      miAuto.Checked=b;
+      miAuto.Checked=enable;
     }catch(Exception ex){MessageBox.Show("无法修改开机自启："+ex.Message,APP_TITLE,MessageBoxButtons.OK,MessageBoxIcon.Warning);}
   }
 
